@@ -335,8 +335,7 @@ namespace XNua
         }
         
         /// <summary>
-        /// The key at the top is overwritten with the table itself, not with the looked-up field. A
-        /// non-table gives nil.
+        /// The key at the top is replaced by t[key], as rawget does. A non-table gives nil.
         /// </summary>
         public void gettable(int idx)
         {
@@ -344,7 +343,7 @@ namespace XNua
             if (o == null || (o.Value.IsReference == false ||  o.Value.O.Tag != LuaTypes.LUA_TTABLE))
                 Values[Top - 1] = NilClass.Instance;
             else
-                Values[Top - 1] = o.Value.O;
+                Values[Top - 1] = ((LuaTable)o.Value.O)[Values[Top - 1]];
         }
         /// <summary>
         /// The key at the top is replaced by t[key], and the stack height is unchanged.

@@ -122,7 +122,7 @@ namespace XNua
             if (version < VERSION_MAJOR) {
                 LoadError(Name + " is too old: read version " +
                     (version / 16) + "." + (version % 16) +
-                    "; expected at most " +
+                    "; expected at least " +
                     (VERSION_MAJOR / 16) + "." +
                     (VERSION_MAJOR % 16));
             }
