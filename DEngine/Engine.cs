@@ -65,8 +65,7 @@ namespace PelsaLor.DEngine
         protected override void Draw(GameTime gameTime)
         {
             GraphicsDevice.Clear(Color.CornflowerBlue);
-            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, null, null, null,
-                Matrix.CreateTranslation(-camera.X, -camera.Y, 0));
+            spriteBatch.Begin(transformMatrix: Matrix.CreateTranslation(-camera.X, -camera.Y, 0));
             sceneGraph.Draw(gameTime);
             spriteBatch.End();
             base.Draw(gameTime);

@@ -5,14 +5,14 @@ namespace DEditor
 {
 	public partial class ActorPropertiesForm : Form
 	{
-		protected DEngine.Actor actor = null;
-		public DEngine.Actor Actor
+		protected PelsaLor.DEngine.Actor actor = null;
+		public PelsaLor.DEngine.Actor Actor
 		{
 			get { return actor; }
 			set { actor = value; }
 		}
 
-		public ActorPropertiesForm(DEngine.Actor _actor)
+		public ActorPropertiesForm(PelsaLor.DEngine.Actor _actor)
 		{
 			actor = _actor;
 
@@ -23,7 +23,7 @@ namespace DEditor
 		{
 			if (actor != null)
 			{
-				chkActorEditorVisibleOnly.Checked = !actor.EditorVisibleOnly;
+				chkActorEditorVisibleOnly.Checked = actor.EditorVisibleOnly;
 				// Setting Value throws ArgumentOutOfRangeException when Team is outside 1 to 12,
 				// the Minimum and Maximum set in the designer.
 				numTeam.Value = actor.Team;
@@ -35,7 +35,7 @@ namespace DEditor
 			// With a null actor, OK still returns DialogResult.OK although nothing is changed.
 			if (actor != null)
 			{
-				actor.EditorVisibleOnly = !chkActorEditorVisibleOnly.Checked;
+				actor.EditorVisibleOnly = chkActorEditorVisibleOnly.Checked;
 				actor.Team = (int)numTeam.Value;
 			}
 

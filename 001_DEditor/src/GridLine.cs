@@ -1,7 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using DSceneGraph;
-using DEngine;
+using PelsaLor.DEngine;
 
 namespace DEditor
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using DEngine;
+using PelsaLor.DEngine;
 using Microsoft.Xna.Framework.Graphics;
 using FarseerGames.FarseerPhysics.Dynamics;
 using FarseerGames.FarseerPhysics.Mathematics;
@@ -46,7 +46,7 @@ namespace FactionsGame.Actors
             base.LoadContent();
             Geom.CollisionResponseEnabled = false;
             Body.IgnoreGravity = true;
-            Geom.OnCollision += this.CollisionHandler;
+            Geom.Collision += this.CollisionHandler;
             // Sharing the team as collision group keeps the projectile from hitting its own side.
             Geom.CollisionGroup = Team;
         }

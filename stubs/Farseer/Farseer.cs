@@ -7,10 +7,6 @@ using Microsoft.Xna.Framework;
 using FarseerGames.FarseerPhysics.Collisions;
 using FarseerGames.FarseerPhysics.Dynamics;
 
-namespace FarseerGames.FarseerPhysics.Mathematics
-{
-}
-
 namespace FarseerGames.FarseerPhysics.Dynamics
 {
     public class Body : IDisposable
