@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using PelsaLor.DEngine;
@@ -171,6 +173,73 @@ namespace Games.Tests
                 game.RunOneFrame();
                 game.RunOneFrame();
                 Assert.DoesNotContain(shot, game.SceneGraph.RootNode.Children);
+            });
+        }
+        [Fact]
+        public void WithoutGameXmlTheErrorIsLoggedAndNewGameLoadsNothing()
+        {
+            Play.OnWindowThread(() =>
+            {
+                string xml = Path.Combine(AppContext.BaseDirectory, "Content", "Game.xml");
+                StringWriter log = new StringWriter();
+                TextWriter stderr = Console.Error;
+                TransformersGame game = Play.Start(new TransformersGame());
+                File.Move(xml, xml + ".away");
+                Console.SetError(log);
+                try
+                {
+                    game.RunOneFrame();
+                    Buttons(game)[0].PerformClick();
+                }
+                finally
+                {
+                    Console.SetError(stderr);
+                    File.Move(xml + ".away", xml);
+                }
+                Assert.Contains("Error loading game defs file Game.xml", log.ToString());
+                Assert.Empty(Buttons(game));
+                Assert.Empty(game.Actors);
+            });
+        }
+
+        [Fact]
+        public void BumblebeeWalksStopsAndJumps()
+        {
+            Play.OnWindowThread(() =>
+            {
+                TransformersGame game = Play.Start(new TransformersGame());
+                Actor bee = null;
+                float walking = 0, stopped = -1, highest = 1000;
+                Play.Run(game, frame =>
+                {
+                    if (frame == 0)
+                    {
+                        Buttons(game)[0].PerformClick();
+                        bee = game.Actors[0];
+                        Play.PointAt("Transformers", new Vector2(512, 100));
+                    }
+                    if (frame == 30)
+                        Play.Xdotool("keydown d");
+                    if (frame == 60)
+                    {
+                        walking = bee.Body.LinearVelocity.X;
+                        Play.Xdotool("keyup d");
+                    }
+                    if (frame == 70)
+                    {
+                        stopped = bee.Body.LinearVelocity.X;
+                        Play.Xdotool("keydown space");
+                    }
+                    if (frame == 80)
+                        Play.Xdotool("keyup space");
+                    highest = Math.Min(highest, bee.Position.Y);
+                    return frame < 230;
+                });
+                Assert.InRange(walking, 320, 340);
+                Assert.Equal(0, stopped);
+                Assert.InRange(highest, 300, 600);
+                Assert.Equal(648, bee.Position.Y, 0.5);
+                Assert.Equal(0, bee.Rotation);
             });
         }
     }
