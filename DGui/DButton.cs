@@ -41,7 +41,6 @@ namespace PelsaLor.DGui
         }
 
         public int Width { get { return width; } }
-        public int Height { get { return height; } }
 
         /// <summary>
         /// The fill colour for the pointer's state: clicked, hovered or neither.

@@ -82,11 +82,6 @@ namespace XNua
             return N.ToString("G14", CultureInfo.InvariantCulture).Replace("E", "e");
         }
 
-        public override string ToString()
-        {
-            return ToStr();
-        }
-
         public bool Equals(LuaValue other)
         {
             if (O == null || other.O == null)

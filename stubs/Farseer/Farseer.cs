@@ -44,7 +44,6 @@ namespace FarseerGames.FarseerPhysics.Collisions
 {
     public class Contact
     {
-        public Vector2 Position;
         public Vector2 Normal;
         public float Separation;
     }
@@ -73,7 +72,6 @@ namespace FarseerGames.FarseerPhysics.Collisions
         /// </summary>
         public int CollisionGroup;
         public bool CollisionResponseEnabled = true;
-        public bool CollisionEnabled = true;
 
         public Geom(Body body, float width, float height)
         {
@@ -138,8 +136,7 @@ namespace FarseerGames.FarseerPhysics
         private void Collide(Geom g1, Geom g2)
         {
             Body b1 = g1.Body, b2 = g2.Body;
-            if ((b1.IsStatic && b2.IsStatic) || !g1.CollisionEnabled || !g2.CollisionEnabled
-                || (g1.CollisionGroup != 0 && g1.CollisionGroup == g2.CollisionGroup)
+            if ((b1.IsStatic && b2.IsStatic) || (g1.CollisionGroup != 0 && g1.CollisionGroup == g2.CollisionGroup)
                 || !geoms.Contains(g1) || !geoms.Contains(g2))
                 return;
             Vector2 d = b2.Position - b1.Position;
@@ -150,7 +147,6 @@ namespace FarseerGames.FarseerPhysics
             Contact c = new Contact();
             c.Normal = px < py ? new Vector2(Math.Sign(d.X), 0) : new Vector2(0, Math.Sign(d.Y));
             c.Separation = -Math.Min(px, py);
-            c.Position = (b1.Position + b2.Position) / 2;
             ContactList contacts = new ContactList { c };
             bool r1 = g1.Raise(g2, contacts), r2 = g2.Raise(g1, contacts);
             if (!r1 || !r2 || !g1.CollisionResponseEnabled || !g2.CollisionResponseEnabled)

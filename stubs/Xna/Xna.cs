@@ -26,10 +26,8 @@ namespace Microsoft.Xna.Framework
 
     public struct Color
     {
-        public byte R, G, B, A;
-        public Color(byte r, byte g, byte b, byte a) { R = r; G = g; B = b; A = a; }
-        public static Color White { get { return new Color(255, 255, 255, 255); } }
-        public static Color CornflowerBlue { get { return new Color(100, 149, 237, 255); } }
+        public static Color White { get { return new Color(); } }
+        public static Color CornflowerBlue { get { return new Color(); } }
     }
 
     public struct Matrix
@@ -42,7 +40,7 @@ namespace Microsoft.Xna.Framework
         public TimeSpan ElapsedGameTime;
     }
 
-    public class Game : IDisposable
+    public class Game
     {
         private ContentManager content = new ContentManager();
         public ContentManager Content { get { return content; } }
@@ -51,7 +49,6 @@ namespace Microsoft.Xna.Framework
         protected virtual void LoadContent() { }
         protected virtual void Update(GameTime gameTime) { }
         protected virtual void Draw(GameTime gameTime) { }
-        public void Dispose() { }
     }
 
     public class GraphicsDeviceManager
@@ -59,12 +56,11 @@ namespace Microsoft.Xna.Framework
         public GraphicsDeviceManager(Game game) { }
     }
 
-    public class DrawableGameComponent : IDisposable
+    public class DrawableGameComponent
     {
         private bool initialized;
         public DrawableGameComponent(Game game) { Game = game; }
         public Game Game { get; private set; }
-        public GraphicsDevice GraphicsDevice { get { return Game.GraphicsDevice; } }
         public virtual void Initialize()
         {
             if (!initialized)
@@ -76,7 +72,6 @@ namespace Microsoft.Xna.Framework
         protected virtual void LoadContent() { }
         public virtual void Update(GameTime gameTime) { }
         public virtual void Draw(GameTime gameTime) { }
-        public void Dispose() { }
     }
 }
 
