@@ -141,11 +141,13 @@ namespace FactionsGame.Actors
                 forceApplied = true;
             }
 
-            // With 80 updates of life, the projectile leaves the scene on the 81st update.
+            // With 80 updates of life, the projectile leaves the scene and the simulator on the
+            // 81st update.
             lifeCounter--;
             if (lifeCounter < 0)
             {
                 engine.SceneGraph.RemoveNode(this);
+                engine.PhysicsSimulator.Remove(Body);
             }
         }
     }

@@ -60,8 +60,8 @@ namespace XNua
         }
         /// <summary>
         /// Negative indices above REGISTRYINDEX count down from Top, so -1 is Top-1. Upvalue index
-        /// i is stored as GLOBALSINDEX - i, which is turned back into i here. For example, -10003
-        /// gives 2.
+        /// i (from 1) is stored as GLOBALSINDEX - i, which is turned back into slot i - 1 here. For
+        /// example, -10003 gives slot 1, the second upvalue.
         /// </summary>
         internal LuaValue? negindex(int idx)
         {
@@ -82,7 +82,7 @@ namespace XNua
                     if (this.Values[this.Base - 1].O is LuaClosure)
                     {
                         LuaClosure cl = (LuaClosure)this.Values[this.Base - 1].O;
-                        idx = GLOBALSINDEX - idx;
+                        idx = GLOBALSINDEX - idx - 1;
                         if (idx >= cl.UpVals.Length)
                             return null;
                         return cl.UpVals[idx].Value;
@@ -475,6 +475,8 @@ namespace XNua
             if (o == null || (o.Value.IsReference == false || o.Value.O.Tag != LuaTypes.LUA_TTABLE))
                 return -1;
             LuaTable t = (LuaTable)o.Value.O;
+            if (idx < 0 && idx > REGISTRYINDEX)
+                idx = gettop() + idx + 1;
             pushstring("n");
             rawget(idx);
             int n = aux_checkint();
@@ -497,9 +499,12 @@ namespace XNua
             if (o == null || (o.Value.IsReference == false || o.Value.O.Tag != LuaTypes.LUA_TTABLE))
                 return;
             LuaTable th = (LuaTable)o.Value.O;
-            // If the "n" field is absent, ToNumber gives whatever it yields for nil, and only a
-            // negative result reaches SizeN.
-            int x = (int)th["n"].ToNumber();
+            if (t < 0 && t > REGISTRYINDEX)
+                t = gettop() + t + 1;
+            // An absent or non-numeric "n" field counts as -1, and only a negative result reaches
+            // SizeN.
+            double d;
+            int x = th["n"].TryNumber(out d) ? (int)d : -1;
             if (x >= 0) {  /* is field `n' present? */
                 this.pushstring("n");
                 this.pushnumber(n);
@@ -509,7 +514,7 @@ namespace XNua
         }
         /// <summary>
         /// Maps upvalue i to a pseudo-index. For example, 2 gives -10003, which negindex turns back
-        /// into 2.
+        /// into the second upvalue.
         /// </summary>
         public int upvalueindex(int idx)
         {

@@ -306,15 +306,18 @@ namespace XNua
             string r = (string)val;
             if (r != null)
             {
-                // The lookup and the insert are two separate steps, so two threads can each build
-                // a wrapper for the same key; whichever writes last is the one kept.
-                LuaReference l = (LuaReference)objects[val];
-                if (l == null)
+                // The lookup and the insert are two separate steps, so they share one lock: two
+                // threads converting the same key get the same wrapper.
+                lock (objects.SyncRoot)
                 {
-                    l = new LuaString(r);
-                    objects[val] = l;
+                    LuaReference l = (LuaReference)objects[val];
+                    if (l == null)
+                    {
+                        l = new LuaString(r);
+                        objects[val] = l;
+                    }
+                    return new LuaValue(l);
                 }
-                return new LuaValue(l);
             }
             else
                 return new LuaValue(NilClass.Instance);
@@ -335,13 +338,16 @@ namespace XNua
         {
             if (val != null)
             {
-                LuaReference l = (LuaReference)objects[val];
-                if (l == null)
+                lock (objects.SyncRoot)
                 {
-                    l = new LuaObjectWrapper(val);
-                    objects[val] = l;
+                    LuaReference l = (LuaReference)objects[val];
+                    if (l == null)
+                    {
+                        l = new LuaObjectWrapper(val);
+                        objects[val] = l;
+                    }
+                    return new LuaValue(l);
                 }
-                return new LuaValue(l);
             }
             else
                 return new LuaValue(NilClass.Instance);
@@ -435,13 +441,16 @@ namespace XNua
             string r = (string)val;
             if (r != null)
             {
-                LuaReference l = (LuaReference)objects[val];
-                if (l == null)
+                lock (objects.SyncRoot)
                 {
-                    l = new LuaString(r);
-                    objects[val] = l;
+                    LuaReference l = (LuaReference)objects[val];
+                    if (l == null)
+                    {
+                        l = new LuaString(r);
+                        objects[val] = l;
+                    }
+                    L.Stack.Values[index].O = l;
                 }
-                L.Stack.Values[index].O = l;
             }
             else
                 L.Stack.Values[index].O = NilClass.Instance;
@@ -465,13 +474,16 @@ namespace XNua
         {
             if (val != null)
             {
-                LuaReference l = (LuaReference)objects[val];
-                if (l == null)
+                lock (objects.SyncRoot)
                 {
-                    l = new LuaObjectWrapper(val);
-                    objects[val] = l;
+                    LuaReference l = (LuaReference)objects[val];
+                    if (l == null)
+                    {
+                        l = new LuaObjectWrapper(val);
+                        objects[val] = l;
+                    }
+                    L.Stack.Values[index].O = l;
                 }
-                L.Stack.Values[index].O = l;
             }
             else
                 L.Stack.Values[index].O = NilClass.Instance;

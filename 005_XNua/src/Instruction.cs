@@ -16,9 +16,9 @@ namespace XNua
 
         public int ArgA
         {
-            // A is the top field, so the shift needs no mask, but the cast to int comes before the
-            // shift, so a set high bit gives a negative result.
-            get { return (int)inst >> OpSizes.POS_A; }
+            // A is the top field, so the shift needs no mask; it shifts the unsigned word, so a set
+            // high bit stays part of A.
+            get { return (int)(inst >> OpSizes.POS_A); }
         }
 
         public int ArgB

@@ -141,9 +141,9 @@ namespace XNua
             int count = loader.LoadInt();
             List<Instruction> code = new List<Instruction>();
             for (int i = 0; i < count; i++) {
-                // The signed read rejects words with the top bit set, so instructions using that
-                // bit fail to load.
-                code.Add(new Instruction((uint)loader.LoadInt()));
+                // Read as four unsigned little-endian bytes, so a word with the top bit set (A of
+                // 128 or more) loads too.
+                code.Add(new Instruction((uint)(loader.LoadByte() | loader.LoadByte() << 8 | loader.LoadByte() << 16 | loader.LoadByte() << 24)));
             }
             Code = code.ToArray();
         }

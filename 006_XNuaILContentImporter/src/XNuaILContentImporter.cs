@@ -60,9 +60,9 @@ namespace XNuaILContentImporter
     {
         public override XNuaIntermediate Import(string filename, ContentImporterContext context)
         {
+            XNua.LuaParser.Parser parser = new XNua.LuaParser.Parser();
             try
             {
-                XNua.LuaParser.Parser parser = new XNua.LuaParser.Parser();
                 XNua.LuaParser.ProtoWrapper retval = parser.ParseFile(filename);
                 // Initial capacity only; the stream still grows if the bytecode is larger.
                 MemoryStream ms = new MemoryStream(10 * 1024 * 1024);
@@ -73,6 +73,7 @@ namespace XNuaILContentImporter
             }
             catch (XNua.LuaParser.ParseException e)
             {
+                parser.Dispose();
                 // Parse errors become InvalidContentException so the build reports the script's
                 // source and line.
                 ContentIdentity contextIdetity = new ContentIdentity(e.Source, "XNuaContentImportor", e.LineNum);
@@ -108,6 +109,8 @@ namespace XNuaILContentImporter
             // different folders write the same .lil file.
             outputFile += "/" + input.m_Filename + ".lil";
             input.m_Parser.ByteCodeToIL(input.m_LuaStream, outputFile);
+            input.m_Parser.Dispose();
+            input.m_LuaStream.Dispose();
 
             return new CompiledXNua(input.m_Filename);
         }

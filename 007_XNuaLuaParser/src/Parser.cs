@@ -41,6 +41,7 @@ namespace XNua.LuaParser
             String source = System.IO.File.ReadAllText(filename);
             IntPtr ptrText = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(source);
             void* textPtr = ptrText.ToPointer();
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrText);
             return ParseString(source, filename);
         }
 

@@ -88,6 +88,15 @@ namespace Games.Tests
                 Assert.Contains(shot, game.SceneGraph.RootNode.Children);
                 game.RunOneFrame();
                 Assert.DoesNotContain(shot, game.SceneGraph.RootNode.Children);
+                // Gone, it strikes nothing: not even a unit of another team where it stopped.
+                target.Team = 2;
+                target.Position = shot.Position;
+                target.Initialize();
+                game.SceneGraph.RootNode.Children.Add(target);
+                game.Actors.Add(target);
+                game.RunOneFrame();
+                Assert.Equal(100, target.Health);
+                Assert.Empty(game.SceneGraph.RootNode.Children.OfType<EnergyExplosion>());
             });
         }
     }

@@ -159,6 +159,37 @@ namespace Games.Tests
         }
 
         [Fact]
+        public void TheGunsChargeNoFurtherThanFull()
+        {
+            Play.OnWindowThread(() =>
+            {
+                TransformersGame game = Play.Start(new TransformersGame());
+                int blue = 0, green = 0;
+                Play.Run(game, frame =>
+                {
+                    if (frame == 0)
+                        Buttons(game)[0].PerformClick();
+                    if (frame == 1)
+                        Play.PointAt("Transformers", new Vector2(1000, 100));
+                    if (frame == 10 || frame == 15)
+                    {
+                        // A long rest with both buttons up, then both held for as long again.
+                        for (int i = 0; i < 1000; i++)
+                            game.Actors[0].Update(new GameTime());
+                        int sign = frame == 10 ? -1 : 1;
+                        blue += sign * game.Actors.OfType<BlueLaser>().Count();
+                        green += sign * game.Actors.OfType<GreenLaser>().Count();
+                        Play.Xdotool(frame == 10 ? "mousedown 1 mousedown 3" : "mouseup 1 mouseup 3");
+                    }
+                    return frame < 15;
+                });
+                // A full charge of 300 is 30 blue shots of 10, or 10 green shots of 30.
+                Assert.Equal(30, blue);
+                Assert.Equal(10, green);
+            });
+        }
+
+        [Fact]
         public void AShotLeavesTheSceneWhenItHitsSomething()
         {
             Play.OnWindowThread(() =>

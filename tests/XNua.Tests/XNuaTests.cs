@@ -101,6 +101,13 @@ namespace XNua.Tests
         {
             Assert.Equal(results, Lua.Results(source));
         }
+
+        [Fact]
+        public void ReadsRegistersPastHalfOfAsRange()
+        {
+            string args = string.Join(", ", System.Linq.Enumerable.Range(1, 130));
+            Assert.Equal("130,130", Lua.Results("local function f(...) return arg.n, arg[130] end return f(" + args + ")"));
+        }
     }
 
     public class LuaStackTests
@@ -129,6 +136,15 @@ namespace XNua.Tests
         }
 
         [Fact]
+        public void UpvalueIndicesReadTheRunningClosuresUpvalues()
+        {
+            LuaStack s = Lua.Run("local a, b = 'x', 'y' return function() return a, b end").Stack;
+            s.Base++;
+            Assert.Equal("x", s.tostring(s.upvalueindex(1)));
+            Assert.Equal("y", s.tostring(s.upvalueindex(2)));
+        }
+
+        [Fact]
         public void TableCallsReadAndWriteFields()
         {
             LuaStack s = new LuaState().Stack;
@@ -148,6 +164,9 @@ namespace XNua.Tests
             Assert.Equal(2, s.aux_getn(1));
             s.aux_setn(1, 5);
             Assert.Equal(5, s.aux_getn(1));
+            s.pushstring("n");
+            s.rawget(1);
+            Assert.Equal(LuaTypes.LUA_TNIL, s.type(-1));
         }
     }
 }

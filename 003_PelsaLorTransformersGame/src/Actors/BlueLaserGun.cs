@@ -162,8 +162,8 @@ namespace PelsaLor.TransformersGame.Actors
             }
             else
             {
-                // Refills one energy point per update while the left button is up.
-                gunEnergy++;
+                // Refills one energy point per update while the left button is up, up to the maximum.
+                gunEnergy = Math.Min(gunEnergy + 1, GUN_ENERGY_MAX);
                 gunFireCounter++;
             }
         }

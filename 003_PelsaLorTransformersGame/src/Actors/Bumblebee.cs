@@ -170,7 +170,7 @@ namespace PelsaLor.TransformersGame.Actors
             if (state.IsKeyUp(Keys.A))
             {
                 // Releasing a key stops walking at once on the ground, but only when not moving in
-                // the other direction.
+                // the other direction, whose walk keeps its pinned speed.
                 if (base.Body.LinearVelocity.X <= 0)
                 {
                     if (IsFooted())
@@ -178,8 +178,8 @@ namespace PelsaLor.TransformersGame.Actors
                         base.Body.LinearVelocity = new Vector2(0, base.Body.LinearVelocity.Y);
                         spriteIndex = 0;
                     }
+                    moveSpeedReached = false;
                 }
-                moveSpeedReached = false;
             }
 
             if (state.IsKeyUp(Keys.D))
@@ -191,8 +191,8 @@ namespace PelsaLor.TransformersGame.Actors
                         base.Body.LinearVelocity = new Vector2(0, base.Body.LinearVelocity.Y);
                         spriteIndex = 0;
                     }
+                    moveSpeedReached = false;
                 }
-                moveSpeedReached = false;
             }
 
             if (state.IsKeyUp(Keys.Space))

@@ -124,9 +124,9 @@ namespace PelsaLor.TransformersGame.Actors
             }
             else
             {
-                // Energy refills one point per update only while the button is up. This line alone
-                // has no upper limit on the total.
-                gunEnergy++;
+                // Energy refills one point per update only while the button is up, up to the
+                // maximum.
+                gunEnergy = Math.Min(gunEnergy + 1, GUN_ENERGY_MAX);
                 gunFireCounter++;
             }
         }
